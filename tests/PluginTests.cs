@@ -119,7 +119,7 @@ namespace Tests
         [Fact]
         public void TheNameTokenKeepsThePluginsValueAfterTheStringsAreLoaded()
         {
-            Assert.Equal("", Game.Language.GetLocalizedStringByToken(Game.NameToken));
+            Assert.Equal("Grand Duchess", Game.Language.GetLocalizedStringByToken(Game.NameToken));
             Assert.Equal("Default", Game.Language.GetLocalizedStringByToken("ENFORCER_SKIN_DEFAULT_NAME"));
         }
 
