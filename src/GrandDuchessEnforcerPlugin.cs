@@ -118,7 +118,6 @@ namespace GrandDuchessEnforcer
         private static void LanguageLoadStrings(Action<Language> orig, Language self)
         {
             orig(self);
-            // The name is kept short: per the note, a name over 30 characters breaks the UI.
             self.SetStringByToken("TALMERIO_SKIN_DUCHESSINFO_NAME", "Grand Duchess"); // Note: >30 Characters can BREAK the UI! Like really badly.
         }
         
